@@ -647,11 +647,9 @@ namespace norrirel
         [WebMethod]
         public string wpisz_ean_dla_asortymentu(string user, string g, string idurzadzenia, string naz_skrot, string Kod_EAN)
         {
-            // The token check is outside the try, so an exception thrown by it is not caught or
-            // logged here.
-            if (pb1.IsTokenOkIU(user, g, idurzadzenia, "wpisz_ean_dla_asortymentu") == false) { return "Błąd"; }
             try
             {
+                if (pb1.IsTokenOkIU(user, g, idurzadzenia, "wpisz_ean_dla_asortymentu") == false) { return "Błąd"; }
                 string sql = "";
                 sql = string.Format(@"Update PRODUKTY set prod_kod_ean='{0}' from produkty where " + pb1.Pskr() + " = '{1}'"
                       , zmr.ReplaceAmrykany(Kod_EAN.TrimEnd(new char[] { '\r', '\n' })).Replace("'", "''"), zmr.ReplaceAmrykany(naz_skrot).Replace("'", "''"));
@@ -849,20 +847,6 @@ namespace norrirel
                 }
 
                 pb1.dologuIU(user, g, idurzadzenia, "Wypisz_rodzaje_dokumentow:" + wynik);
-                wynik = @"STAN MAGAZYNU"
-                                                + "#ZAPOTRZEBOWANIE"
-                                            + "#PRZYJĘCIE ZEWNĘTRZNE"
-                                            + "#PRZYJĘCIE WG ZAMÓWIENIA"
-                                            + "#WYDANIE ZEWNĘTRZNE"
-                                            + "#PRZYJĘCIE Z INNEGO MAGAZYNU"
-                                            + "#WYDANIE DO INNEGO MAGAZYNU"
-                                            + "#WYDANIE NA SKLEP"
-                               + "#WYDANIE NA SKLEP WG ZAMÓWEINIA"
-                                            + "#ALOKACJA PZ"
-                                            + "#ALOKACJA MM"
-                                            + "#ALOKACJA ZAMIANA"
-                                            + "#INWENTARYZACJA"
-                                            ;
                 return wynik;
             }
             catch (Exception ex)

@@ -68,5 +68,34 @@ namespace norrirel.Tests
         {
             Assert.Equal("Błąd", ws.Wypisz_partie_dla_produkty("jan", "zly", "T1", "MAG1", "MAKA"));
         }
+
+        [Theory]
+        [InlineData("administrator", "TA", "tokA", "INNY", "STAN MAGAZYNU#PRZYJĘCIE ZEWNĘTRZNE#PRZYJĘCIE WG ZAMÓWIENIA#WYDANIE ZEWNĘTRZNE"
+            + "#WYDANIE DO INNEGO MAGAZYNU#PRZYJĘCIE Z INNEGO MAGAZYNU#WYDANIE NA PRODUKCJĘ#ZWROT Z PRODUKCJI"
+            + "#PONOWNE WYDANIE NA PRODUKCJĘ#WYDANIE NA PRODUKCJĘ WCZORAJSZĄ#INWENTARYZACJA")]
+        [InlineData("operator_a", "TO", "tokO", "INNY", "STAN MAGAZYNU#PRZYJĘCIE ZEWNĘTRZNE#WYDANIE ZEWNĘTRZNE#WYDANIE DO INNEGO MAGAZYNU"
+            + "#PRZYJĘCIE Z INNEGO MAGAZYNU#WYDANIE NA PRODUKCJĘ#ZWROT Z PRODUKCJI#WYDANIE NA PRODUKCJĘ WCZORAJSZĄ")]
+        [InlineData("jan", "T1", "tok", "SUR", "STAN MAGAZYNU#PRZYJĘCIE ZEWNĘTRZNE#PRZYJĘCIE WG ZAMÓWIENIA#WYDANIE ZEWNĘTRZNE"
+            + "#PRZYJĘCIE Z INNEGO MAGAZYNU#WYDANIE DO INNEGO MAGAZYNU#WYDANIE NA SKLEP#WYDANIE NA SKLEP WG ZAMÓWIENIA")]
+        [InlineData("jan", "T1", "tok", "PROD", "STAN MAGAZYNU#WYDANIE NA PRODUKCJĘ#ZWROT Z PRODUKCJI#PONOWNE WYDANIE NA PRODUKCJĘ")]
+        [InlineData("jan", "T1", "tok", "INNY", "brak uprawnień")]
+        public void Wypisz_rodzaje_dokumentow_wg_uzytkownika_i_rodzaju_magazynu(string user, string idurzadzenia, string g, string mag, string menu)
+        {
+            Assert.Equal(menu, ws.Wypisz_rodzaje_dokumentow(user, g, idurzadzenia, mag));
+        }
+
+        [Fact]
+        public void Wypisz_rodzaje_dokumentow_zapisane_pma186_ma_pierwszenstwo()
+        {
+            Sql("insert into SYS_SETUP_PROGR values ('pma186','STAN MAGAZYNU#INWENTARYZACJA')");
+            Assert.Equal("STAN MAGAZYNU#INWENTARYZACJA#DODATEK", ws.Wypisz_rodzaje_dokumentow("jan", "tok", "T1", "MAG1"));
+        }
+
+        [Fact]
+        public void wpisz_ean_dla_asortymentu_bez_bazy_daje_Blad()
+        {
+            AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(folder, "brak"));
+            Assert.Equal("Błąd", ws.wpisz_ean_dla_asortymentu("jan", "tok", "T1", "MAKA", "5901234567890"));
+        }
     }
 }

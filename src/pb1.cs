@@ -81,9 +81,9 @@ namespace norrirel
 
         /// <summary>
         /// Wskazane pola każdego wiersza: pola łączone "~", wiersze "#", NULL jako "". Błąd SQL
-        /// przechodzi do wywołującego.
+        /// przechodzi do wywołującego. Parametry jak w Wykonaj.
         /// </summary>
-        public static string SQL_Select_ciag_PZ_pusta(string user, string g, string idurzadzenia, string sql, string[] pola)
+        public static string SQL_Select_ciag_PZ_pusta(string user, string g, string idurzadzenia, string sql, string[] pola, params string[] parametry)
         {
             return Wykonaj(sql, polecenie =>
             {
@@ -96,7 +96,7 @@ namespace norrirel
                     }
                 }
                 return string.Join("#", wiersze);
-            });
+            }, parametry);
         }
 
         /// <summary>Jak SQL_Select_ciag_PZ_pusta, ale przy błędzie SQL zwraca jego treść.</summary>

@@ -50,7 +50,7 @@ namespace norrirel
                 // recomputed per allocation, product and warehouse. The WHERE clause repeats it so
                 // only locations with positive stock appear. The rack is matched on the combined
                 // "MAGAZ-regal" text, so the caller must send both parts joined by a hyphen.
-                string sql = string.Format(@"SELECT SA.MAGAZ+'-'+SA.regal+'-'+SA.polka+'-'+SA.miejs
+                string sql = string.Format(@"SELECT DISTINCT SA.MAGAZ+'-'+SA.regal+'-'+SA.polka+'-'+SA.miejs
                         +'~'+cast(isnull(SA.alokacja_id,'') as nvarchar) 
                         +'~'+p.prod_nazwa_id
                         +'~'+cast((Select round(sum(SM2.ILOSC_RAZEM),3) as Ilosc 
@@ -58,7 +58,7 @@ namespace norrirel
                             WHERE sm2.ALOKACJA_ID = sa.alokacja_id
                               and sm2.prod_id = p.prod_id 
                               and sm.MAGAZYN_ID = sm2.MAGAZYN_ID) as nvarchar) 
-                      as dane 
+                      as dane ,SA.MAGAZ,SA.regal,SA.polka,SA.miejs
                       FROM s_alokacje as SA 
                       inner join [STANY_MAGAZYNOWE] as SM on sm.ALOKACJA_ID = sa.alokacja_id 
                       inner join S_magazyny as m          on sa.MAGAZYN_ID = m.mag_id
@@ -105,10 +105,6 @@ namespace norrirel
             {
                 if (pb1.IsTokenOkIU(user, g, idurzadzenia, "zmien_rpm") == false) { return "Błąd"; }
 
-                // The line's warehouse effect must be withdrawn before zalokacja_id changes; line
-                // 102 reapplies it for the new location.
-                zmm.setmagazynDOKwyc_(user, g, idurzadzenia, Tablica, ddout_id, id_poz);
-
                 // All three ids pass LiczbaSql, so a non-numeric value throws before any SQL runs.
                 // The table name passes TabelaSql.
                 string sql = string.Format(@"Update t set zalokacja_id={2} from [{3}_zawart] as t  where t.ddout_id={0} and id_poz={1}"
@@ -116,6 +112,11 @@ namespace norrirel
                                 LiczbaSql(zmr.ReplaceAmrykany(id_poz)),
                                 LiczbaSql(zmr.ReplaceAmrykany(alokacja_id)),
                                 TabelaSql(Tablica));
+
+                // The line's warehouse effect must be withdrawn before zalokacja_id changes;
+                // setmagazynDOK_ below reapplies it for the new location.
+                zmm.setmagazynDOKwyc_(user, g, idurzadzenia, Tablica, ddout_id, id_poz);
+
                 // For DOK_MMZ only the '+' side of the transfer (tryb_kor) is moved. The filter is
                 // appended after the WHERE clause, so it is ANDed onto it.
                 if (Tablica.ToUpper().Equals("DOK_MMZ"))
@@ -151,6 +152,8 @@ namespace norrirel
                                         , string ilosci_NM
                                     )
         {
+            // id_poz of the copies inserted so far; null until the original line is withdrawn.
+            System.Collections.Generic.List<string> kopie = null;
             try
             {
                 if (pb1.IsTokenOkIU(user, g, idurzadzenia, "zmien_rpm") == false) { return "Błąd"; }
@@ -175,6 +178,7 @@ namespace norrirel
                 // The warehouse effect of the original line is withdrawn once, before any copies
                 // are inserted.
                 zmm.setmagazynDOKwyc_(user, g, idurzadzenia, Tablica, ddout_id, id_poz);
+                kopie = new System.Collections.Generic.List<string>();
 
 
                 string[] ilosciP1;
@@ -312,6 +316,7 @@ namespace norrirel
                             max_id_poz = "-1";
                             pb1.dologuIU(user, g, idurzadzenia, "Bład odczytu max_id_poz:" + sql2 + ":" + ex.ToString()); 
                         }
+                        kopie.Add(max_id_poz);
 
                         string Sql_up = "";
                         if (Tablica.ToUpper().Equals("DOK_MMZ"))
@@ -360,8 +365,8 @@ namespace norrirel
                 pb1.dologuIU(user, g, idurzadzenia, @"zmien_rpm:del" + alokacjaP1.Length.ToString());
                 
                 // The original line is removed only after all copies were inserted and booked. If
-                // the loop throws, the original is left in place together with any copies already
-                // made.
+                // the loop throws, the catch below deletes the copies already made and books the
+                // original again.
                 string sql1 = string.Format(@"Delete from [{2}_zawart] where ddout_id={0} and id_poz={1}"
                     , LiczbaSql(zmr.ReplaceAmrykany(ddout_id))
                     , LiczbaSql(zmr.ReplaceAmrykany(id_poz)), TabelaSql(Tablica)
@@ -393,6 +398,18 @@ namespace norrirel
             catch (Exception ex)
             {
                 pb1.dologuBłądIU(user, g, idurzadzenia, "Błąd:zmien_rpm:" + ex.ToString());
+                // A split that failed part way is undone: its copies are withdrawn and deleted, and
+                // the original line is booked again.
+                if (kopie != null)
+                {
+                    foreach (string kopia in kopie)
+                    {
+                        zmm.setmagazynDOKwyc_(user, g, idurzadzenia, Tablica, ddout_id, kopia);
+                        pb1.Zmien("Delete from [" + TabelaSql(Tablica) + "_zawart] where ddout_id=@ddout_id and id_poz=@id_poz"
+                            , "@ddout_id", ddout_id, "@id_poz", kopia);
+                    }
+                    zmm.setmagazynDOK_(user, g, idurzadzenia, Tablica, ddout_id, id_poz);
+                }
                 return "Błąd";
             }
         }
@@ -477,8 +494,7 @@ namespace norrirel
                 { return "Błąd"; }
 
                 // DISTINCT works on the whole row, so one batch stored in several locations
-                // appears once per location. The positivity test, however, sums stock over all
-                // locations of the batch, not per location.
+                // appears once per location. The positivity test sums stock per location.
                 string sql = string.Format(@"SELECT DISTINCT sp.Numer_parti+'~' +cast(sp.id_parti as nvarchar)+'~'+cast(isnull(sp.Termin_waznosci,'') as nvarchar)
                      +'~' 
                      +'~'+isnull((select top 1 SA.MAGAZ+'-'+SA.regal+'-'+SA.polka+'-'+SA.miejs from s_alokacje as sa where  sm.ALOKACJA_ID = sa.alokacja_id ) ,'')
@@ -489,11 +505,11 @@ namespace norrirel
                   inner join S_magazyny as m on sm.MAGAZYN_ID = m.mag_id and m.[nazwa] = '{1}'
                   where p." + pb1.Pskr() + @"='{0}'  and sm.Alokacja_id<>0
                  and isnull(
-                    (Select round(sum(SM.ILOSC_RAZEM),3) as Ilosc 
-                        FROM [STANY_MAGAZYNOWE] as SM inner join S_magazyny as m on sm.MAGAZYN_ID = m.mag_id 
-                        WHERE sm.id_parti = sp.id_parti 
-                          and sm.prod_id = sp.prod_id 
-                            and sm.Alokacja_id<>0
+                    (Select round(sum(SM2.ILOSC_RAZEM),3) as Ilosc 
+                        FROM [STANY_MAGAZYNOWE] as SM2 inner join S_magazyny as m on sm2.MAGAZYN_ID = m.mag_id 
+                        WHERE sm2.id_parti = sp.id_parti 
+                          and sm2.prod_id = sp.prod_id 
+                            and sm2.Alokacja_id = sm.Alokacja_id
                           and m.[nazwa] = '{1}'),0 
                     )> 0
                  order by sp.Termin_waznosci,sp.Numer_parti"
@@ -578,8 +594,8 @@ namespace norrirel
 
         /// <summary>
         /// Returns the summed stock of one batch of the product in the warehouse, rounded to 3
-        /// decimals. Without storage locations it delegates to the plain variant. The SQL here is
-        /// identical to that variant, so the id_alokacja argument does not narrow the result.
+        /// decimals. Without storage locations it delegates to the plain variant. Only stock at the
+        /// location id_alokacja is summed.
         /// </summary>
         [WebMethod]
         public string Wypisz_stan_dla_partie_dla_produktyAL(string user, string g, string idurzadzenia
@@ -600,14 +616,14 @@ namespace norrirel
                 { return "Błąd"; }
 
 
-                // id_parti passes LiczbaSql and is appended unquoted. A sum over no rows yields
-                // NULL, so the helper gets an empty value.
+                // id_parti passes LiczbaSql and is appended unquoted; id_alokacja is a parameter. A
+                // sum over no rows yields NULL, so the helper gets an empty value.
                 string sql = string.Format(@"Select replace(CAST(sum(SM.ILOSC_RAZEM)  AS decimal(19,3)),'.','.') as Ilosc FROM [STANY_MAGAZYNOWE] as SM inner join S_magazyny as m on sm.MAGAZYN_ID = m.mag_id inner join produkty as p on sm.prod_id=p.prod_id 
-                            WHERE m.[nazwa] = '{0}' and p." + pb1.Pskr() + @"='{1}' and sm.id_parti=" + LiczbaSql(zmr.ReplaceAmrykany(id_parti))
+                            WHERE m.[nazwa] = '{0}' and p." + pb1.Pskr() + @"='{1}' and sm.id_parti=" + LiczbaSql(zmr.ReplaceAmrykany(id_parti)) + " and sm.ALOKACJA_ID=@id_alokacja"
                  , zmr.ReplaceAmrykany(mag).Replace("'", "''"), zmr.ReplaceAmrykany(naz_skrot).Replace("'", "''"));
                 string[] pola = new string[] { "Ilosc" };
 
-                return pb1.SQL_Select_ciag_PZ_pusta(user, g, idurzadzenia, sql, pola);
+                return pb1.SQL_Select_ciag_PZ_pusta(user, g, idurzadzenia, sql, pola, "@id_alokacja", id_alokacja);
             }
             catch (Exception ex)
             {

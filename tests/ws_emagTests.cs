@@ -91,6 +91,7 @@ namespace norrirel.Tests
         [Fact]
         public void Wypisz_partie_dla_produktyAL_podaje_miejsce_partii()
         {
+            Sql("insert into STANY_MAGAZYNOWE values (4,1,1,1,3,0)");
             Assert.Equal("P2~2~2026-12-31~~A-01-1-2~2#P1~1~2027-01-31~~A-01-1-1~1", ws.Wypisz_partie_dla_produktyAL("jan", "tok", "T1", "MAG1", "MAKA"));
         }
 
@@ -117,6 +118,7 @@ namespace norrirel.Tests
         public void Wypisz_stan_dla_partie_dla_produktyAL_sumuje_stan_partii()
         {
             Assert.Equal("4", ws.Wypisz_stan_dla_partie_dla_produktyAL("jan", "tok", "T1", "MAG1", "MAKA", "2", "2"));
+            Assert.Equal("", ws.Wypisz_stan_dla_partie_dla_produktyAL("jan", "tok", "T1", "MAG1", "MAKA", "1", "2"));
         }
 
         [Fact]
@@ -155,13 +157,16 @@ namespace norrirel.Tests
         public void identyfikator_odrzucony_przez_LiczbaSql_daje_Blad_i_nic_nie_zmienia()
         {
             Assert.Equal("Błąd", ws.zmien_rpm1("jan", "tok", "T1", "DOK_PZ", "1", "12,5", "3"));
+            Assert.Equal("Błąd", ws.zmien_rpm1("jan", "tok", "T1", "DOK_PZ", "1", "1", ""));
             Assert.Equal("1:1:10", Sql("select zalokacja_id||':'||ALOKACJA_ID||':'||ILOSC_RAZEM from DOK_PZ_ZAWART inner join STANY_MAGAZYNOWE on ID=IDD_SM"));
         }
 
         [Fact]
-        public void zmien_rpm_z_mniejsza_liczba_ilosci_niz_miejsc_daje_Blad()
+        public void zmien_rpm_z_mniejsza_liczba_ilosci_niz_miejsc_daje_Blad_i_nic_nie_zmienia()
         {
             Assert.Equal("Błąd", ws.zmien_rpm("jan", "tok", "T1", "DOK_PZ", "1", "1", "#1#3", "#4", "#4"));
+            Assert.Equal("1:1:10", Sql("select id_poz||':'||ALOKACJA_ID||':'||ILOSC_RAZEM from DOK_PZ_ZAWART left join STANY_MAGAZYNOWE on ID=IDD_SM"));
+            Assert.Equal("A-01-1-1~1~Mąka pszenna~10.0#A-01-1-2~2~Mąka pszenna~4.0", Stan());
         }
 
         [Fact]

@@ -121,7 +121,7 @@ namespace norrirel
                 // appended after the WHERE clause, so it is ANDed onto it.
                 if (Tablica.ToUpper().Equals("DOK_MMZ"))
                 {
-                    sql += string.Format(@" and tryb_kor='+'");
+                    sql += " and tryb_kor='+'";
                 }
                 var wynik=pb1.Sql_Update(user, g, idurzadzenia, sql, "zalokacja_id");
 
@@ -258,13 +258,13 @@ namespace norrirel
                                                     + "#data_wydruku_et"
                                                     );
                         }
-                        // In the format string, {7} is the copied column list and {6} is unused.
+                        // In the format string, {6} is the copied column list.
                         // Quantities arrive with either comma or dot as the decimal mark, so
                         // commas become dots before validation, for example "2,5" becomes "2.5".
                         // The source row is the original line, which still exists because it is
                         // deleted only after the loop.
-                        string sql = string.Format(@"Insert into [{0}_ZAWART] ({7},Zddout_ilosc,ilosc_na_magazyn,zalokacja_id)
-                        select {7},{3},{4},{5}
+                        string sql = string.Format(@"Insert into [{0}_ZAWART] ({6},Zddout_ilosc,ilosc_na_magazyn,zalokacja_id)
+                        select {6},{3},{4},{5}
                         from [{0}_ZAWART] where ddout_id={1} and id_poz={2}"
                         , TabelaSql(Tablica)
                         , LiczbaSql(ddout_id)
@@ -273,13 +273,12 @@ namespace norrirel
                         , LiczbaSql(ilosciP1[i].Replace(",", "."))
                         , LiczbaSql(ilosciNMP1[i].Replace(",", "."))
                         , LiczbaSql(alokacjaP1[i].Replace(",", "."))
-                        , ""
                         , kZa
                        );
                         // For DOK_MMZ the copy is taken only from the '+' row of the line.
                         if (Tablica.ToUpper().Equals("DOK_MMZ"))
                         {
-                            sql += string.Format(@" and tryb_kor='+'");
+                            sql += " and tryb_kor='+'";
                         }
                         string wynik = "";
                         wynik = pb1.WykonajIIN(user, g, idurzadzenia, sql);
@@ -331,7 +330,7 @@ namespace norrirel
                             from [{0}_ZAWART] as t where t.DDOUT_ID={1}"
                             , TabelaSql(zmr.ReplaceAmrykany(Tablica)), LiczbaSql(zmr.ReplaceAmrykany(ddout_id))
                             );
-                            Sql_up += string.Format(@" and tryb_kor='+'");
+                            Sql_up += " and tryb_kor='+'";
                         }
                         else
                         {
@@ -373,7 +372,7 @@ namespace norrirel
                     );
                 if (Tablica.ToUpper().Equals("DOK_MMZ"))
                 {
-                    sql1 += string.Format(@" and tryb_kor='+'");
+                    sql1 += " and tryb_kor='+'";
                 }
                 
 
@@ -790,8 +789,7 @@ namespace norrirel
                         // trial. An empty or different reply means the warehouse is not of that
                         // kind.
                         string sqlS = "Select [nazwa] from S_magazyny WHERE Active<>0 and nazwa='" + zmr.ReplaceAmrykany(mag).Replace("'", "''") + "'"
-                            + " and MAGProdukcyjny=0 AND MAGPROBY=0 and MAGSurowcowy<>0"
-                            + "";
+                            + " and MAGProdukcyjny=0 AND MAGPROBY=0 and MAGSurowcowy<>0";
                         string mag1 = pb1.SQL_Select_ciag_PZ(user, g, idurzadzenia, sqlS, pu);
 
                         // The comparison is case-insensitive, because SQL may return the name with
@@ -819,8 +817,7 @@ namespace norrirel
                         else
                         {
                             sqlS = "Select [nazwa] from S_magazyny WHERE Active<>0 and nazwa='" + zmr.ReplaceAmrykany(mag).Replace("'", "''") + "'"
-                            + " and MAGProdukcyjny<>0 AND MAGPROBY=0  "
-                            + "";
+                            + " and MAGProdukcyjny<>0 AND MAGPROBY=0  ";
 
                             mag1 = pb1.SQL_Select_ciag_PZ(user, g, idurzadzenia, sqlS, pu);
 

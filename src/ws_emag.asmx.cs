@@ -280,8 +280,7 @@ namespace norrirel
                         {
                             sql += " and tryb_kor='+'";
                         }
-                        string wynik = "";
-                        wynik = pb1.WykonajIIN(user, g, idurzadzenia, sql);
+                        string wynik = pb1.WykonajIIN(user, g, idurzadzenia, sql);
                         // The helper signals outcome only through its text. Anything not
                         // containing "Brak" or "wykonano" is treated as a failure and aborts the
                         // split.
@@ -665,8 +664,7 @@ namespace norrirel
             try
             {
                 if (pb1.IsTokenOkIU(user, g, idurzadzenia, "wpisz_ean_dla_asortymentu") == false) { return "Błąd"; }
-                string sql = "";
-                sql = string.Format(@"Update PRODUKTY set prod_kod_ean='{0}' from produkty where " + pb1.Pskr() + " = '{1}'"
+                string sql = string.Format(@"Update PRODUKTY set prod_kod_ean='{0}' from produkty where " + pb1.Pskr() + " = '{1}'"
                       , zmr.ReplaceAmrykany(Kod_EAN.TrimEnd(new char[] { '\r', '\n' })).Replace("'", "''"), zmr.ReplaceAmrykany(naz_skrot).Replace("'", "''"));
 
                 return pb1.Sql_Update(user, g, idurzadzenia, sql, "PROD_ID");
@@ -747,8 +745,7 @@ namespace norrirel
                 if (pb1.IsTokenOkIU(user, g, idurzadzenia, "Wypisz_rodzaje_dokumentow") == false) { return "Błąd"; }
                 pb1.dologuIU(user, g, idurzadzenia, "Wypisz_rodzaje_dokumentow:" + mag);
 
-                string wynik = "";
-                wynik = zms.SYS_Setup_Progr_READ_bezzm(user, g, idurzadzenia, "pma186");
+                string wynik = zms.SYS_Setup_Progr_READ_bezzm(user, g, idurzadzenia, "pma186");
 
                 if (wynik.Equals(""))
                 {

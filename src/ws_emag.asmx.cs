@@ -384,8 +384,8 @@ namespace norrirel
                 }
 
                 
-                // Called for the deleted id_poz after the warehouse effect was withdrawn at line
-                // 139.
+                // Called for the deleted id_poz after the warehouse effect was withdrawn before the
+                // loop.
                 zmm.setmagazynDOK_(user, g, idurzadzenia, Tablica, ddout_id, id_poz);
 
 
